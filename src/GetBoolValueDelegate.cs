@@ -1,0 +1,4 @@
+namespace RaldaNo.TDMessage.Core
+{
+	public delegate bool GetBoolValueDelegate();
+}

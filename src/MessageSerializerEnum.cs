@@ -1,0 +1,7 @@
+namespace RaldaNo.TDMessage.Core
+{
+	public enum MessageSerializerEnum
+	{
+		Default
+	}
+}
