@@ -1,0 +1,8 @@
+using RaldaNo.TDMessage.Core;
+
+namespace Example
+{
+	public class ChatClientHelper : MessageClientHelper<ChatMessage>
+	{
+	}
+}
