@@ -7,6 +7,7 @@ namespace RaldaNo.TDMessage.Core.Tests
 	{
 		public string Text { get; set; }
 
-		public static byte[] Serialize(TestMessage message, MessageSerializerEnum serializer) => Encoding.UTF8.GetBytes(message.Text);
+		// Takes null too, so that only the helper's own check keeps a null message from a queue.
+		public static byte[] Serialize(TestMessage message, MessageSerializerEnum serializer) => Encoding.UTF8.GetBytes(message?.Text ?? string.Empty);
 	}
 }

@@ -1,0 +1,6 @@
+namespace RaldaNo.TDMessage.Core.Tests
+{
+	public class NoSerializeMessage
+	{
+	}
+}
