@@ -97,11 +97,6 @@ namespace RaldaNo.TDMessage.Core
 			}, CancellationToken.None, TaskCreationOptions.None, m_Scheduler);
 		}
 
-		~MessageConsumer()
-		{
-			Dispose(false);
-		}
-
 		public void Dispose()
 		{
 			Dispose(true);
