@@ -48,12 +48,11 @@ namespace RaldaNo.TDMessage.Core
 				var providerType = (from type in assembly.GetTypes() where MessageTools.IsSubclassOfRawGeneric(typeof(MessageBrokerProvider<T>), type) select type).FirstOrDefault();
 				if (providerType != null)
 				{
-					Type[] typeArgs = {typeof(T)};
 					// The provider class in the plug-in is taken as an open generic and is closed
 					// over T here, so a non-generic provider type would fail at this call.
-					var makeme = providerType.MakeGenericType(typeArgs);
+					var closedProviderType = providerType.MakeGenericType(typeof(T));
 
-					var constructor = makeme.GetConstructor(new Type[0]);
+					var constructor = closedProviderType.GetConstructor(Type.EmptyTypes);
 					if (constructor == null)
 						throw new Exception("The type \"" + providerType.Name + "\" doesn't a have constructor without parameters.");
 
