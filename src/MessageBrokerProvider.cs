@@ -260,17 +260,17 @@ namespace RaldaNo.TDMessage.Core
 
 				// When T has several public static Serialize methods, the first one in reflection
 				// order that fits either shape is used.
-				var mmm = MessageTools.CreateDelegate(method);
+				var serializeDelegate = MessageTools.CreateDelegate(method);
 
-				switch (mmm)
+				switch (serializeDelegate)
 				{
-					case Func<T, MessageSerializerEnum, byte[]> func2:
-						Serialize = func2;
+					case Func<T, MessageSerializerEnum, byte[]> twoArgumentSerialize:
+						Serialize = twoArgumentSerialize;
 						return;
-					case Func<T, byte[]> func:
+					case Func<T, byte[]> oneArgumentSerialize:
 						// A one-argument Serialize ignores the serializer choice, so
 						// MessageSerializer has no effect for such message types.
-						Serialize = (a, b) => func(a);
+						Serialize = (message, messageSerializer) => oneArgumentSerialize(message);
 						return;
 				}
 			}
