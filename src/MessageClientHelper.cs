@@ -33,9 +33,9 @@ namespace RaldaNo.TDMessage.Core
 
 			if (disposing)
 			{
-				// Unregisters by the fixed name "Default", so disposing any helper tears down the
+				// Unregisters by the default provider name, so disposing any helper tears down the
 				// provider shared by all helpers of this T, even one that never registered it.
-				MessageBrokerManager<T>.UnregisterProvider("Default");
+				MessageBrokerManager<T>.UnregisterProvider(MessageBrokerManager<T>.DefaultProviderName);
 			}
 
 			m_IsDisposed = true;
